@@ -60,7 +60,7 @@ namespace Ec2ConfigLibrary.Model
         private string SendSessionRequest()
         {
             LogWriter.Instance().WriteToLog("Attempting to fetch new session token from IMDS");
-            var req = (HttpWebRequest)WebRequest.Create("http://169.254.169.254/latest/api/token");
+            var req = (HttpWebRequest)WebRequest.Create(InstanceMetaDataHndlr.InstanceMetadataUrlPrefix + "api/token");
             req.Headers.Add("X-bellatia-ec2-metadata-token-ttl-seconds", EXPIRE_SECONDS.ToString());
             req.Proxy = null;
             req.Timeout = 5000;
@@ -103,7 +103,7 @@ namespace Ec2ConfigLibrary.Model
     public class InstanceMetaDataHndlr
     {
 
-        public const String InstanceMetadataUrlPrefix = "http://169.254.169.254/latest/";
+        public static String InstanceMetadataUrlPrefix = "http://169.254.169.254/latest/";
 
         private static InstanceMetadataTokenProvider tokenProvider = new InstanceMetadataTokenProvider();
 

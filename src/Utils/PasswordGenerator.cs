@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.IO;
 using System.Reflection;
-using SysprepUtils;
 
 namespace Ec2ConfigLibrary.Utils
 {

@@ -840,10 +840,8 @@ namespace Ec2ConfigLibrary.Utils
                                                 //child node types: schemas, RunSynchronous, foldersize, schemas
                                                 foreach (XmlNode pchild in node.ChildNodes)
                                                 {
-                                                    // nodesRemoved is false on entry, so this loop stops
-                                                    // at once unless an earlier component has already
-                                                    // set it.
-                                                    if (!nodesRemoved)
+                                                    // Stops once the command has been added or removed.
+                                                    if (nodesRemoved)
                                                     {
                                                         break;
                                                     }
@@ -853,7 +851,7 @@ namespace Ec2ConfigLibrary.Utils
                                                         //child node types: RunSynchronousCommand
                                                         foreach (XmlNode rchild in pchild.ChildNodes)
                                                         {
-                                                            if (!nodesRemoved)
+                                                            if (nodesRemoved)
                                                             {
                                                                 break;
                                                             }
@@ -964,12 +962,9 @@ namespace Ec2ConfigLibrary.Utils
                 {
                     if (node.Name.Equals(administratorPasswordElementName))
                     {
-                        // An existing AdministratorPassword is kept when adding, so the caller can
-                        // reuse this node and add to it.
-                        if (false == isAddAdministratorPassword)
-                        {
-                            userAccountsNode.RemoveChild(node);
-                        }
+                        // An existing AdministratorPassword is removed when adding too, so the
+                        // caller never adds a new one next to it.
+                        userAccountsNode.RemoveChild(node);
                     }
                     else if (node.Name.Equals(localAccountsElementName))
                     {
