@@ -39,32 +39,35 @@ namespace Ec2ConfigLibrary.Tests
 
             string preRunCmd, exe, answerFile, switches;
             bool inServiceProcess;
-            Assert.True(SysprepUtils.TryGetSysprepInfo(config, true, out preRunCmd, out exe, out answerFile, out switches, out inServiceProcess));
-            Assert.Equal("pre.cmd", preRunCmd);
-            Assert.Equal("match.exe", exe);
-            Assert.Equal("unattend.xml", answerFile);
-            Assert.Equal("/generalize /oobe /quit", switches);
-            Assert.True(inServiceProcess);
+            using (new TempInstall())
+            {
+                Assert.True(SysprepUtils.TryGetSysprepInfo(config, true, out preRunCmd, out exe, out answerFile, out switches, out inServiceProcess));
+                Assert.Equal("pre.cmd", preRunCmd);
+                Assert.Equal("match.exe", exe);
+                Assert.Equal("unattend.xml", answerFile);
+                Assert.Equal("/generalize /oobe /quit", switches);
+                Assert.True(inServiceProcess);
 
-            Assert.True(SysprepUtils.TryGetSysprepInfo(config, false, out exe, out answerFile, out switches));
-            Assert.Equal("/generalize /oobe /Shutdown", switches);
+                Assert.True(SysprepUtils.TryGetSysprepInfo(config, false, out exe, out answerFile, out switches));
+                Assert.Equal("/generalize /oobe /Shutdown", switches);
+            }
         }
 
         [Fact]
         public void TryGetSysprepInfoRebootAndMissingSettings()
         {
             string exe, answerFile, switches;
-            BundleConfig reboot = Bundle("<GeneralSettings><AutoResponse>true</AutoResponse>"
-                + SysprepRow("1.0", "sysprep.exe", "/oobe /reboot") + "</GeneralSettings>");
-            Assert.True(SysprepUtils.TryGetSysprepInfo(reboot, true, out exe, out answerFile, out switches));
-            Assert.Equal("/oobe /quit", switches);
-
-            BundleConfig above = Bundle("<GeneralSettings><AutoResponse>true</AutoResponse>"
-                + SysprepRow((Os.Major + 1) + ".0", "sysprep.exe", "/oobe") + "</GeneralSettings>");
-            Assert.False(SysprepUtils.TryGetSysprepInfo(above, true, out exe, out answerFile, out switches));
-
             using (new TempInstall())
             {
+                BundleConfig reboot = Bundle("<GeneralSettings><AutoResponse>true</AutoResponse>"
+                    + SysprepRow("1.0", "sysprep.exe", "/oobe /reboot") + "</GeneralSettings>");
+                Assert.True(SysprepUtils.TryGetSysprepInfo(reboot, true, out exe, out answerFile, out switches));
+                Assert.Equal("/oobe /quit", switches);
+
+                BundleConfig above = Bundle("<GeneralSettings><AutoResponse>true</AutoResponse>"
+                    + SysprepRow((Os.Major + 1) + ".0", "sysprep.exe", "/oobe") + "</GeneralSettings>");
+                Assert.False(SysprepUtils.TryGetSysprepInfo(above, true, out exe, out answerFile, out switches));
+
                 Assert.False(SysprepUtils.TryGetSysprepInfo(Bundle("<Property><Name>AutoSysprep</Name><Value>Yes</Value></Property>"), true, out exe, out answerFile, out switches));
                 Assert.Equal(string.Empty, exe);
                 Assert.Equal(string.Empty, switches);
