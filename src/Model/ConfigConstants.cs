@@ -278,7 +278,7 @@ namespace Ec2ConfigLibrary.Model
         /// <summary>
         /// Returns the name of the local administrator account. Looks up the correct, well-known SID in the local machine, and returns the associated name.
         /// </summary>
-        /// <returns>administrator account name or null in case of error</returns>
+        /// <returns>administrator account name, "Administrator" if the lookup fails, or null if none is found</returns>
         public static string LocalAdminAccount()
         {
             string adminAccountName = "";
@@ -298,7 +298,10 @@ namespace Ec2ConfigLibrary.Model
                 {
                     foreach (ManagementObject mo in moCollection)
                     {
-                        adminAccountName = Convert.ToString(mo.GetPropertyValue("Name"));
+                        using (mo)
+                        {
+                            adminAccountName = Convert.ToString(mo.GetPropertyValue("Name"));
+                        }
                         foundAccount = true;
                     }
                 }
@@ -307,6 +310,7 @@ namespace Ec2ConfigLibrary.Model
             {
                 LogWriter.Instance().WriteToLog(" Error: " + exc);
                 adminAccountName = "Administrator";
+                return adminAccountName;
             }
 
             if (foundAccount == false)
@@ -321,7 +325,7 @@ namespace Ec2ConfigLibrary.Model
         /// <summary>
         /// Returns the name of the local administrators group.
         /// </summary>
-        /// <returns>local administrators group or null in case of error</returns>
+        /// <returns>local administrators group, "Administrators" if the lookup fails, or null if none is found</returns>
         public static string LocalAdminGroup()
         {
             string adminGroup = "";
@@ -353,6 +357,7 @@ namespace Ec2ConfigLibrary.Model
             {
                 LogWriter.Instance().WriteToLog(" Error: " + exc);
                 adminGroup = "Administrators";
+                return adminGroup;
             }
 
             if (foundAdmin == false)

@@ -309,7 +309,7 @@ namespace Ec2ConfigLibrary.Model
                 var serializer = new JavaScriptSerializer();
                 InstanceIdentityDocument doc = serializer.Deserialize<InstanceIdentityDocument>(instanceIdentity);
 
-                if (doc.BillingProducts.Contains(ByolWindowsInstanceBillingProductCode))
+                if (doc.BillingProducts != null && doc.BillingProducts.Contains(ByolWindowsInstanceBillingProductCode))
                 {
                     licenseType = Util.LicenseType.BringYourOwnLicense;
                 }
@@ -361,6 +361,7 @@ namespace Ec2ConfigLibrary.Model
             try
             {
                 var req = (HttpWebRequest)WebRequest.Create(InstanceMetadataUrlPrefix + metadataUrl);
+                req.Proxy = null;
                 req.Timeout = 60000;
 
                 // If token is available, send with every request

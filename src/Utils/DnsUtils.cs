@@ -8,9 +8,9 @@ namespace Ec2ConfigLibrary.Utils
     {
 
         /// <summary>
-        /// Mirrors the DNS_RECORD header followed by the SRV data variant, so only the SRV fields
-        /// are meaningful. The field order must match the native layout for PtrToStructure to read
-        /// it.
+        /// Mirrors the DNS_RECORD header followed by the SRV data variant, whose first field also
+        /// holds an MX record's exchange name or an A record's address. The field order must match
+        /// the native layout for PtrToStructure to read it.
         /// </summary>
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
         private struct DnsRecord
@@ -171,8 +171,13 @@ namespace Ec2ConfigLibrary.Utils
                     // Check if this is the type of record we are looking for
                     if (record.wType == (short)dnsQueryType)
                     {
-                        // Only SRV targets are collected; records of other types add nothing.
-                        if (dnsQueryType == QueryType.DnsTypeSrv)
+                        // An A record's data is its IPv4 address; SRV targets and MX exchanges are
+                        // both a name pointer at the start of the data.
+                        if (dnsQueryType == QueryType.DnsTypeA)
+                        {
+                            list.Add(new System.Net.IPAddress(record.srv_pNameTarget.ToInt64() & 0xFFFFFFFF).ToString());
+                        }
+                        else
                         {
                             list.Add(System.Runtime.InteropServices.Marshal.PtrToStringAuto(record.srv_pNameTarget));
                         }

@@ -16,7 +16,7 @@ namespace Ec2ConfigLibrary.Utils
         /// </summary>
         /// <param name="xmlFile"></param>
         public PasswordSettingsProxy(string xmlFile)
-            : this(new StreamReader(xmlFile))
+            : this(new StreamReader(new MemoryStream(File.ReadAllBytes(xmlFile))))
         {
         }
 

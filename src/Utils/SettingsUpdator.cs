@@ -61,11 +61,8 @@ namespace Ec2ConfigLibrary.Utils
                 if (Registry.GetValue(Ec2ConfigRegKey, ConfigurationDoneRegKey, null) == null
                     || Registry.GetValue(Ec2ConfigRegKey, ConfigurationDoneRegKey, null).ToString() != "true")
                 {
-                    // indicate files are updated so that updation wont take place next time config is run
-                    Registry.SetValue(Ec2ConfigRegKey, ConfigurationDoneRegKey, "true", RegistryValueKind.String);
-
-                    // The marker is set first, so if a template update below throws, the update is
-                    // not retried on the next run.
+                    // The marker is set only after the update, so if a template update below throws,
+                    // the update is retried on the next run.
                     var majorVersion = Environment.OSVersion.Version.Major;
 
                     // updation for windows 2008
@@ -75,6 +72,9 @@ namespace Ec2ConfigLibrary.Utils
                         // marker is still set and no files change.
                         this.Win2008();
                     }
+
+                    // indicate files are updated so that updation wont take place next time config is run
+                    Registry.SetValue(Ec2ConfigRegKey, ConfigurationDoneRegKey, "true", RegistryValueKind.String);
                 }
             }
             catch (Exception ex)

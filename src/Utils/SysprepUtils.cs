@@ -25,6 +25,11 @@ namespace Ec2ConfigLibrary.Utils
         private const String localAccountsPasswordElementName = "Password";
 
         /// <summary>
+        /// The namespace of the unattend answer file's elements.
+        /// </summary>
+        private const String unattendNamespace = "urn:schemas-microsoft-com:unattend";
+
+        /// <summary>
         /// These switch strings are also used as regex patterns in Regex.Replace; they contain no
         /// metacharacters, so they match literally.
         /// </summary>
@@ -241,7 +246,7 @@ namespace Ec2ConfigLibrary.Utils
                 sysprepProcess.StartInfo.FileName = sysprepExe;
                 sysprepProcess.StartInfo.Arguments = sysprepArgs;
                 sysprepProcess.Start();
-                // Sysprep's exit code is not checked. Failures to start it are logged here and not
+                // Sysprep's exit code is not checked. Failures to start it are logged here and
                 // rethrown.
                 sysprepProcess.WaitForExit();
             }
@@ -249,6 +254,7 @@ namespace Ec2ConfigLibrary.Utils
             {
                 string msg = string.Format("Error during cycle: {0}\r\nException was: {1}\r\nat {2}", current, e.Message, e.StackTrace);
                 LogIt(msg);
+                throw;
             }
         }
 
@@ -487,9 +493,9 @@ namespace Ec2ConfigLibrary.Utils
         }
 
         /// <summary>
-        /// Parses a simple INI file into a flat (section, key) table. Section names, keys and
-        /// values are all upper-cased when read. Comments are stored as keys, and the original key
-        /// order is not kept.
+        /// Parses a simple INI file into a flat (section, key) table. Section names and keys are
+        /// upper-cased when read; values keep their case. Comments are stored as keys, and the
+        /// original key order is not kept.
         /// </summary>
         public class SysprepIniParser
         {
@@ -520,15 +526,13 @@ namespace Ec2ConfigLibrary.Utils
 
                         while (strLine != null)
                         {
-                            // Upper-casing the whole line also upper-cases the values, so a value
-                            // read from the file is saved back in upper case.
-                            strLine = strLine.Trim().ToUpper();
+                            strLine = strLine.Trim();
 
                             if (strLine != "")
                             {
                                 if (strLine.StartsWith("[") && strLine.EndsWith("]"))
                                 {
-                                    currentSection = strLine.Substring(1, strLine.Length - 2);
+                                    currentSection = strLine.Substring(1, strLine.Length - 2).ToUpper();
                                 }
                                 else
                                 {
@@ -544,7 +548,7 @@ namespace Ec2ConfigLibrary.Utils
                                     }
 
                                     isp.Section = currentSection;
-                                    isp.Key = keyPair[0];
+                                    isp.Key = keyPair[0].ToUpper();
 
                                     // A line with no '=' is stored with a null value. SaveIniFile
                                     // writes it back as a bare key.
@@ -553,10 +557,8 @@ namespace Ec2ConfigLibrary.Utils
                                         propValue = keyPair[1];
                                     }
 
-                                    // Hashtable.Add throws on a duplicate key. The empty catch
-                                    // below then stops parsing, and every line after the duplicate
-                                    // is silently dropped.
-                                    iniKeyPairs.Add(isp, propValue);
+                                    // A key repeated within a section keeps its last value.
+                                    iniKeyPairs[isp] = propValue;
                                 }
                             }
                             strLine = iniFile.ReadLine();
@@ -700,11 +702,9 @@ namespace Ec2ConfigLibrary.Utils
                 XmlDocument doc = new XmlDocument();
 
                 // set up to add the AdministratorPassword node
-                XmlElement adminAccount = doc.CreateElement(administratorPasswordElementName);
-                // The new password elements are created in no namespace, so they are not in the
-                // namespace of the unattend XML they are added to.
-                XmlElement plainTextPass = doc.CreateElement("Value");
-                XmlElement isPasswordPlainText = doc.CreateElement("PlainText");
+                XmlElement adminAccount = doc.CreateElement(administratorPasswordElementName, unattendNamespace);
+                XmlElement plainTextPass = doc.CreateElement("Value", unattendNamespace);
+                XmlElement isPasswordPlainText = doc.CreateElement("PlainText", unattendNamespace);
                 XmlText password = doc.CreateTextNode(pwd);
                 XmlText isPasswordInPlainText = doc.CreateTextNode("True");
                 adminAccount.AppendChild(plainTextPass);
@@ -716,10 +716,10 @@ namespace Ec2ConfigLibrary.Utils
                 string postSysprepCommandToBeRun = "\"C:\\Program Files\\Amazon\\Ec2ConfigService\\ScramblePassword.exe\" -u " + localAdminName;
 
                 //create synchronous node to run ScramblePassword.exe after sysprep
-                XmlElement asynchCommandCreater = doc.CreateElement("RunSynchronousCommand", "http://schemas.microsoft.com/WMIConfig/2002/State");
+                XmlElement asynchCommandCreater = doc.CreateElement("RunSynchronousCommand", unattendNamespace);
                 XmlAttribute synchCommandAction = doc.CreateAttribute("wcm", "action", "http://schemas.microsoft.com/WMIConfig/2002/State");
-                XmlElement createCommandPath = doc.CreateElement("Path", "http://schemas.microsoft.com/WMIConfig/2002/State");
-                XmlElement commandOrder = doc.CreateElement("Order", "http://schemas.microsoft.com/WMIConfig/2002/State");
+                XmlElement createCommandPath = doc.CreateElement("Path", unattendNamespace);
+                XmlElement commandOrder = doc.CreateElement("Order", unattendNamespace);
                 // The "Order" text is only a placeholder. It is replaced with the first free order
                 // number before the node is inserted.
                 XmlText commandOrderValue = doc.CreateTextNode("Order");
@@ -774,9 +774,8 @@ namespace Ec2ConfigLibrary.Utils
 
                             if (component.HasChildNodes)
                             {
-                                // This assumes every component has a "pass" attribute; one without
-                                // it throws, and the method rethrows that exception.
-                                if (component.Attributes["pass"].Value == "oobeSystem") // Find pass=oobeSystem
+                                // An element without a "pass" attribute, such as servicing, is skipped.
+                                if (component.Attributes["pass"] != null && component.Attributes["pass"].Value == "oobeSystem") // Find pass=oobeSystem
                                 {
                                     //child node types: not specified
                                     foreach (XmlNode node in component.ChildNodes)
@@ -826,7 +825,7 @@ namespace Ec2ConfigLibrary.Utils
                                                     }
                                                     else
                                                     {
-                                                        XmlElement userAccountQueenNode = doc.CreateElement("UserAccounts");
+                                                        XmlElement userAccountQueenNode = doc.CreateElement("UserAccounts", unattendNamespace);
                                                         userAccountQueenNode.SetAttribute("xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
                                                         userAccountQueenNode.SetAttribute("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
                                                         userAccountQueenNode.AppendChild(adminAccount);

@@ -45,16 +45,16 @@ namespace Ec2ConfigLibrary.Tests
         }
 
         [Fact]
-        public void LocalAdminNamesLogTheWmiFailureAndReturnNull()
+        public void LocalAdminNamesLogTheWmiFailureAndFallBackToBuiltInNames()
         {
             using (var install = new TempInstall())
             {
-                Assert.Null(ConfigConstants.LocalAdminAccount());
-                Assert.Null(ConfigConstants.LocalAdminGroup());
+                Assert.Equal("Administrator", ConfigConstants.LocalAdminAccount());
+                Assert.Equal("Administrators", ConfigConstants.LocalAdminGroup());
 
                 string log = install.Log();
-                Assert.Contains("No built-in Administrator account found", log);
-                Assert.Contains("No built-in Administrators group found", log);
+                Assert.Contains(" Error: ", log);
+                Assert.DoesNotContain("No built-in Administrator", log);
             }
         }
 

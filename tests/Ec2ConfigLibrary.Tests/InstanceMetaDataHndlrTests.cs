@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using Ec2ConfigLibrary.Model;
 using Ec2ConfigLibrary.Utils;
 using Xunit;
@@ -7,6 +8,24 @@ namespace Ec2ConfigLibrary.Tests
 {
     public class InstanceMetaDataHndlrTests
     {
+        /// <summary>
+        /// A system proxy that nothing answers on and that no address bypasses.
+        /// </summary>
+        private sealed class DeadProxy : IWebProxy
+        {
+            public ICredentials Credentials { get; set; }
+
+            public Uri GetProxy(Uri destination)
+            {
+                return new Uri("http://127.0.0.1:9");
+            }
+
+            public bool IsBypassed(Uri host)
+            {
+                return false;
+            }
+        }
+
         [Fact]
         public void CacheMetadataFillsSystemDetails()
         {
@@ -55,8 +74,22 @@ namespace Ec2ConfigLibrary.Tests
                 Assert.Equal(Util.LicenseType.ProvidedByAmazon, handler.GetWindowsLicenseType());
                 Assert.False(handler.IsInVpc());
 
+                service.Write("dynamic/instance-identity/document", "{\"billingProducts\":null}");
+                Assert.Equal(Util.LicenseType.ProvidedByAmazon, handler.GetWindowsLicenseType());
                 service.Write("dynamic/instance-identity/document", "not json");
                 Assert.Equal(Util.LicenseType.Unknown, handler.GetWindowsLicenseType());
+
+                service.Write("meta-data/network/interfaces/macs/0a:00:00:00:00:01/vpc-id", "vpc-1");
+                IWebProxy systemProxy = WebRequest.DefaultWebProxy;
+                WebRequest.DefaultWebProxy = new DeadProxy();
+                try
+                {
+                    Assert.True(handler.IsInVpc());
+                }
+                finally
+                {
+                    WebRequest.DefaultWebProxy = systemProxy;
+                }
 
                 Assert.False(handler.HasMetaData("meta-data/missing"));
                 Assert.Throws<ApplicationException>(() => handler.GetMetaData("meta-data/missing", false, 2, 0));

@@ -36,7 +36,6 @@ namespace Ec2ConfigLibrary.Tests
             using (var windows = new TempInstall())
             {
                 string installDir = install.Root + "/";
-                string sysprepXml = install.Write("sysprep2008.xml", "{:INSTALLATIONDIRPATH:}|{:LOCALE:}|{:LOCALEADMIN:}");
                 string bundle = install.Write("Settings/BundleConfig.xml", "{:INSTALLATIONDIRPATH:}");
                 string postSysprep = install.Write("Scripts/PostSysprep.cmd", "net user {:LOCALEADMIN:}");
                 string setupComplete = windows.Write("Setup/Scripts/SetupComplete.cmd", "echo first");
@@ -49,12 +48,14 @@ namespace Ec2ConfigLibrary.Tests
                 try
                 {
                     var updator = new SettingsUpdator();
+                    Assert.Throws<FileNotFoundException>(() => updator.UpdateConfigFiles());
+                    string sysprepXml = install.Write("sysprep2008.xml", "{:INSTALLATIONDIRPATH:}|{:LOCALE:}|{:LOCALEADMIN:}");
                     updator.UpdateConfigFiles();
 
                     string locale = System.Globalization.CultureInfo.CurrentCulture.ToString();
-                    Assert.Equal(installDir + "|" + locale + "|", File.ReadAllText(sysprepXml));
+                    Assert.Equal(installDir + "|" + locale + "|Administrator", File.ReadAllText(sysprepXml));
                     Assert.Equal(installDir, File.ReadAllText(bundle));
-                    Assert.Equal("net user ", File.ReadAllText(postSysprep));
+                    Assert.Equal("net user Administrator", File.ReadAllText(postSysprep));
                     string call = "call \"" + installDir + "Scripts\\PostSysprep.cmd\"";
                     Assert.Equal(new[] { "echo first", call }, File.ReadAllLines(setupComplete));
 

@@ -129,12 +129,13 @@ namespace Ec2ConfigLibrary.Tests
         {
             using (var install = new TempInstall())
             {
-                string ini = install.Write("policy.inf", "Unsigned=1\n[System Access]\nMinimumPasswordLength = 14\nFlag\n");
+                string ini = install.Write("policy.inf", "Unsigned=1\n[System Access]\nMinimumPasswordLength = 14\nFlag\nFlag\n[Users]\nName=Admin\n");
                 var parser = new SysprepUtils.SysprepIniParser(ini);
 
                 Assert.Equal("1", parser.GetSetting("root", "unsigned"));
                 Assert.Equal(" 14", parser.GetSetting("system access", "MinimumPasswordLength "));
                 Assert.Null(parser.GetSetting("System Access", "Flag"));
+                Assert.Equal("Admin", parser.GetSetting("users", "name"));
                 parser.AddSetting("System Access", "MinimumPasswordLength ", "8");
                 parser.AddSetting("New", "Key", "v");
                 parser.DeleteSetting("ROOT", "Unsigned");
@@ -142,7 +143,8 @@ namespace Ec2ConfigLibrary.Tests
 
                 var saved = new SysprepUtils.SysprepIniParser(ini);
                 Assert.Equal("8", saved.GetSetting("System Access", "MinimumPasswordLength "));
-                Assert.Equal("V", saved.GetSetting("NEW", "KEY"));
+                Assert.Equal("v", saved.GetSetting("NEW", "KEY"));
+                Assert.Equal("Admin", saved.GetSetting("USERS", "NAME"));
                 Assert.Null(saved.GetSetting("ROOT", "Unsigned"));
                 Assert.Contains("FLAG" + "\r\n", File.ReadAllText(ini));
 
@@ -167,7 +169,7 @@ namespace Ec2ConfigLibrary.Tests
                 {
                     var doc = new XmlDocument();
                     doc.Load(answerFile);
-                    return doc.GetElementsByTagName(name).Cast<XmlNode>().Select(node => node.InnerText).ToArray();
+                    return doc.GetElementsByTagName(name, Unattend).Cast<XmlNode>().Select(node => node.InnerText).ToArray();
                 };
 
                 SysprepUtils.AddOrRemoveAdministratorNodeToSysprep(answerFile, false, null);
@@ -176,6 +178,7 @@ namespace Ec2ConfigLibrary.Tests
                 Assert.Empty(texts("Password"));
                 Assert.Equal(new[] { "1", "2", "3" }, texts("Order"));
                 Assert.Contains("ScramblePassword.exe", texts("Path")[2]);
+                Assert.Equal(3, texts("RunSynchronousCommand").Length);
 
                 SysprepUtils.AddOrRemoveAdministratorNodeToSysprep(answerFile, true, "pw1");
                 SysprepUtils.AddOrRemoveAdministratorNodeToSysprep(answerFile, true, "pw2");
