@@ -178,22 +178,22 @@ namespace Ec2ConfigLibrary.Model
             try
             {
                 // Fetch all block devices recursively.
-                var businessObjects = GetMetaData("meta-data/block-device-mapping/", false);
+                var mappings = GetMetaData("meta-data/block-device-mapping/", false);
 
-                var businessObjectLines = businessObjects.Split('\n');
+                var mappingNames = mappings.Split('\n');
 
-                foreach (var businessObject in businessObjectLines)
+                foreach (var mappingName in mappingNames)
                 {
                     var ephemeral = false;
-                    if (Regex.Match(businessObject, "ebs").Success)
+                    if (Regex.Match(mappingName, "ebs").Success)
                     {
                         ephemeral = false;
                     }
-                    else if (Regex.Match(businessObject, "ephemeral").Success)
+                    else if (Regex.Match(mappingName, "ephemeral").Success)
                     {
                         ephemeral = true;
                     }
-                    else if (Regex.Match(businessObject, "root").Success)
+                    else if (Regex.Match(mappingName, "root").Success)
                     {
                         ephemeral = false;
                     }
@@ -201,8 +201,8 @@ namespace Ec2ConfigLibrary.Model
                     {
                         continue;
                     }
-                    var intialDeviceName = GetMetaData("meta-data/block-device-mapping/" + businessObject, false);
-                    Util.SystemDetails.DriveMappings.AddDisk(-1, ephemeral, intialDeviceName, businessObject);
+                    var deviceName = GetMetaData("meta-data/block-device-mapping/" + mappingName, false);
+                    Util.SystemDetails.DriveMappings.AddDisk(-1, ephemeral, deviceName, mappingName);
                 }
             }
             catch (Exception ex)

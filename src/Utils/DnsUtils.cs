@@ -135,7 +135,7 @@ namespace Ec2ConfigLibrary.Utils
         /// </summary>
         private static string[] GetRecords(string domain, QueryType dnsQueryType)
         {
-            var zeroPointer = IntPtr.Zero;
+            var queryResults = IntPtr.Zero;
             var recordsIterator = IntPtr.Zero;
 
             // dnsapi exists only on Windows NT-based systems, so other platforms fail before any
@@ -151,7 +151,7 @@ namespace Ec2ConfigLibrary.Utils
             try
             {
                 // Query the specified DNS record
-                var returnValue = NativeMethods.DnsQuery(ref domain, dnsQueryType, QueryOptions.DnsQueryBypassCache | QueryOptions.DnsQueryUseTcpOnly, 0, ref zeroPointer, 0);
+                var returnValue = NativeMethods.DnsQuery(ref domain, dnsQueryType, QueryOptions.DnsQueryBypassCache | QueryOptions.DnsQueryUseTcpOnly, 0, ref queryResults, 0);
 
                 // A nonzero status, including name-not-found, yields an empty result; the finally
                 // block still runs.
@@ -160,7 +160,7 @@ namespace Ec2ConfigLibrary.Utils
                     return new string[]{};
                 }
 
-                recordsIterator = zeroPointer;
+                recordsIterator = queryResults;
 
                 // Walks the native list through pNext until the terminating null pointer.
                 while (!recordsIterator.Equals(IntPtr.Zero))
@@ -195,10 +195,10 @@ namespace Ec2ConfigLibrary.Utils
             {
                 // Free type 1 releases the whole record list; this runs on every exit path once a
                 // list was returned.
-                if (!zeroPointer.Equals(IntPtr.Zero))
+                if (!queryResults.Equals(IntPtr.Zero))
                 {
                     // Free the memory used by the DnsQuery method
-                    NativeMethods.DnsRecordListFree(zeroPointer, 1);
+                    NativeMethods.DnsRecordListFree(queryResults, 1);
                 }
             }
 

@@ -350,15 +350,15 @@ namespace Ec2ConfigLibrary.Utils
             LogIt("Writing updated Sysprep.inf...");
             File.WriteAllText(dest_sysprepInfFilePath, sysprepInfContent);
 
-            Process p3 = new Process();
-            p3.StartInfo.FileName = StrAddQuotesIfNecessary(dest_sysprepFilePath);
+            Process sysprepProcess = new Process();
+            sysprepProcess.StartInfo.FileName = StrAddQuotesIfNecessary(dest_sysprepFilePath);
             // No answer-file switch is added here; the 2003 tool picks up sysprep.inf from its own
             // folder.
-            p3.StartInfo.Arguments = switches;
+            sysprepProcess.StartInfo.Arguments = switches;
             LogIt ("Launching Sysprep...");
 
-            p3.Start();
-            p3.WaitForExit();
+            sysprepProcess.Start();
+            sysprepProcess.WaitForExit();
         }
 
 
@@ -702,13 +702,13 @@ namespace Ec2ConfigLibrary.Utils
                 XmlDocument doc = new XmlDocument();
 
                 // set up to add the AdministratorPassword node
-                XmlElement adminAccount = doc.CreateElement(administratorPasswordElementName, unattendNamespace);
+                XmlElement adminPassword = doc.CreateElement(administratorPasswordElementName, unattendNamespace);
                 XmlElement plainTextPass = doc.CreateElement("Value", unattendNamespace);
                 XmlElement isPasswordPlainText = doc.CreateElement("PlainText", unattendNamespace);
                 XmlText password = doc.CreateTextNode(pwd);
                 XmlText isPasswordInPlainText = doc.CreateTextNode("True");
-                adminAccount.AppendChild(plainTextPass);
-                adminAccount.AppendChild(isPasswordPlainText);
+                adminPassword.AppendChild(plainTextPass);
+                adminPassword.AppendChild(isPasswordPlainText);
                 plainTextPass.AppendChild(password);
                 isPasswordPlainText.AppendChild(isPasswordInPlainText);
 
@@ -716,7 +716,7 @@ namespace Ec2ConfigLibrary.Utils
                 string postSysprepCommandToBeRun = "\"C:\\Program Files\\Amazon\\Ec2ConfigService\\ScramblePassword.exe\" -u " + localAdminName;
 
                 //create synchronous node to run ScramblePassword.exe after sysprep
-                XmlElement asynchCommandCreater = doc.CreateElement("RunSynchronousCommand", unattendNamespace);
+                XmlElement synchCommand = doc.CreateElement("RunSynchronousCommand", unattendNamespace);
                 XmlAttribute synchCommandAction = doc.CreateAttribute("wcm", "action", "http://schemas.microsoft.com/WMIConfig/2002/State");
                 XmlElement createCommandPath = doc.CreateElement("Path", unattendNamespace);
                 XmlElement commandOrder = doc.CreateElement("Order", unattendNamespace);
@@ -726,7 +726,7 @@ namespace Ec2ConfigLibrary.Utils
                 XmlText createCommandPathValue = doc.CreateTextNode(postSysprepCommandToBeRun);
                 synchCommandAction.Value = "add";
                 createCommandPath.AppendChild(createCommandPathValue);
-                asynchCommandCreater.Attributes.Append(synchCommandAction);
+                synchCommand.Attributes.Append(synchCommandAction);
 
                 List<int> usedOrderNumbers = new List<int>();
 
@@ -752,7 +752,7 @@ namespace Ec2ConfigLibrary.Utils
                         //set true for administratorPassword - both add and remove
                         if (nodesRemoved)
                         {
-                            //add: set true for asynchcommand : remove: always set true
+                            //add: set true for synchCommand : remove: always set true
                             break;
                         }
                     }
@@ -767,7 +767,7 @@ namespace Ec2ConfigLibrary.Utils
                                 //set true for administratorPassword - both add and remove
                                 if (nodesRemoved)
                                 {
-                                    //add: set true for asynchcommand : remove: always set true
+                                    //add: set true for synchCommand : remove: always set true
                                     break;
                                 }
                             }
@@ -785,7 +785,7 @@ namespace Ec2ConfigLibrary.Utils
                                             //set true for administratorPassword - both add and remove
                                             if (nodesRemoved)
                                             {
-                                                //add: set true for asynchcommand : remove: always set true
+                                                //add: set true for synchCommand : remove: always set true
                                                 break;
                                             }
                                         }
@@ -806,7 +806,7 @@ namespace Ec2ConfigLibrary.Utils
                                                     //find required userAccountsNode to look for adminpwd
                                                     if (uchild.Name == "UserAccounts")
                                                     {
-                                                        //child node types: AdministratorPassword, TTTLocalAccounts
+                                                        //child node types: AdministratorPassword, LocalAccounts
                                                         CleanupUserAccounts(uchild, addNode);
                                                         userAccountsNode = uchild;
                                                         nodesAdded = true;
@@ -821,15 +821,15 @@ namespace Ec2ConfigLibrary.Utils
                                                     if (userAccountsNode != null)
                                                     {
                                                         //it is either the one removed or a new one created in this run
-                                                        userAccountsNode.AppendChild(adminAccount);
+                                                        userAccountsNode.AppendChild(adminPassword);
                                                     }
                                                     else
                                                     {
-                                                        XmlElement userAccountQueenNode = doc.CreateElement("UserAccounts", unattendNamespace);
-                                                        userAccountQueenNode.SetAttribute("xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
-                                                        userAccountQueenNode.SetAttribute("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
-                                                        userAccountQueenNode.AppendChild(adminAccount);
-                                                        node.AppendChild(userAccountQueenNode);
+                                                        XmlElement newUserAccountsNode = doc.CreateElement("UserAccounts", unattendNamespace);
+                                                        newUserAccountsNode.SetAttribute("xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
+                                                        newUserAccountsNode.SetAttribute("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
+                                                        newUserAccountsNode.AppendChild(adminPassword);
+                                                        node.AppendChild(newUserAccountsNode);
                                                     }
                                                     nodesAdded = true;
                                                 }
@@ -891,11 +891,11 @@ namespace Ec2ConfigLibrary.Utils
 
                                                                         commandOrderValue.Value = newfreeOrderNumber.ToString();
                                                                         commandOrder.AppendChild(commandOrderValue);
-                                                                        asynchCommandCreater.AppendChild(commandOrder);
+                                                                        synchCommand.AppendChild(commandOrder);
 
-                                                                        asynchCommandCreater.AppendChild(createCommandPath);
+                                                                        synchCommand.AppendChild(createCommandPath);
 
-                                                                        pchild.AppendChild(asynchCommandCreater);
+                                                                        pchild.AppendChild(synchCommand);
                                                                         nodesRemoved = true;
                                                                         break;
                                                                     }
