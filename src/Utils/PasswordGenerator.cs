@@ -112,7 +112,7 @@ namespace Ec2ConfigLibrary.Utils
                 SysprepUtils.SysprepIniParser parser = new SysprepUtils.SysprepIniParser(tempFile);
                 // The key is looked up with a trailing space exactly as written; any parse or
                 // conversion failure lands in the catch and yields 0.
-                minLength = Convert.ToInt32((parser.GetSetting("System Access", "MinimumPasswordLength ")));
+                minLength = Convert.ToInt32(parser.GetSetting("System Access", "MinimumPasswordLength "));
             }
             catch (Exception e)
             {

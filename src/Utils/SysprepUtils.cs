@@ -202,9 +202,8 @@ namespace Ec2ConfigLibrary.Utils
         {
             try
             {
-                // The service name and start mode are passed as literal strings, and a failure
-                // here is logged and not rethrown.
-                Ec2ConfigLibrary.Utils.Util.SetServiceStartMode("AmazonSSMAgent", "Disabled");
+                // A failure here is logged and not rethrown.
+                Util.SetServiceStartMode(ConfigConstants.SsmServiceName, "Disabled");
             }
             catch (Exception e)
             {
@@ -252,8 +251,7 @@ namespace Ec2ConfigLibrary.Utils
             }
             catch (Exception e)
             {
-                string msg = string.Format("Error during cycle: {0}\r\nException was: {1}\r\nat {2}", current, e.Message, e.StackTrace);
-                LogIt(msg);
+                LogIt(string.Format("Error during cycle: {0}\r\nException was: {1}\r\nat {2}", current, e.Message, e.StackTrace));
                 throw;
             }
         }
@@ -639,7 +637,6 @@ namespace Ec2ConfigLibrary.Utils
             /// </summary>
             public void SaveIniFile()
             {
-                String iniFileName = iniFilePath;
                 String iniFileText = "";
                 System.Collections.ArrayList sectionNames = new System.Collections.ArrayList();
 
@@ -671,7 +668,7 @@ namespace Ec2ConfigLibrary.Utils
                     iniFileText = iniFileText + "\r\n";
                 }
 
-                using (TextWriter w = new StreamWriter(iniFileName))
+                using (TextWriter w = new StreamWriter(iniFilePath))
                 {
                     w.Write(iniFileText);
                 }
