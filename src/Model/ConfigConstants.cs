@@ -309,8 +309,7 @@ namespace Ec2ConfigLibrary.Model
             catch (Exception exc)
             {
                 LogWriter.Instance().WriteToLog(" Error: " + exc);
-                adminAccountName = "Administrator";
-                return adminAccountName;
+                return "Administrator";
             }
 
             if (foundAccount == false)
@@ -356,8 +355,7 @@ namespace Ec2ConfigLibrary.Model
             catch (Exception exc)
             {
                 LogWriter.Instance().WriteToLog(" Error: " + exc);
-                adminGroup = "Administrators";
-                return adminGroup;
+                return "Administrators";
             }
 
             if (foundAdmin == false)
